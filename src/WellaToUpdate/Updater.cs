@@ -1,0 +1,29 @@
+/*
+ * Plain data holders for updating: a file entry with its path, sha256 text and size, a feed that
+ * pairs a payload with a signature, the installed product and version, and a path flagged by
+ * whether it existed.
+ */
+using System.IO.Compression;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace WellaToUpdate {
+	public sealed class ReleaseFile {
+		public string path { get; set; }
+		public string sha256 { get; set; }
+		public long size { get; set; }
+	}
+	public sealed class SignedFeed {
+		public string payload { get; set; }
+		public string signature { get; set; }
+	}
+	public sealed class InstalledGame {
+		public string product { get; set; }
+		public string version { get; set; }
+	}
+	public sealed class Operation {
+		public string path { get; set; }
+		public bool existed { get; set; }
+	}
+}
