@@ -26,6 +26,18 @@ internal static class LauncherUpdate
     /// </summary>
     private const string StagePrefix = "RalraNix.update-";
 
+    /// <summary>
+    /// The launcher's settings: Language, and the release list's ReleaseAddress and PublicKey.
+    /// </summary>
+    internal const string SettingsKey = @"HKEY_CURRENT_USER\Software\WellaTo\Launcher";
+
+    /// <summary>
+    /// English is chosen only when the value is exactly "en". A missing key or value gives Polish.
+    /// </summary>
+    internal static bool English {
+        get { return object.Equals(Registry.GetValue(SettingsKey, "Language", "pl"), "en"); }
+    }
+
     private static Version CurrentVersion {
         get { return GameLaunch.LauncherVersion(Application.ExecutablePath); }
     }
@@ -47,7 +59,7 @@ internal static class LauncherUpdate
         string stage = Path.Combine(Path.GetDirectoryName(path), StagePrefix + Guid.NewGuid().ToString("N") + ".exe");
         // Single throws on zero or duplicate entries, and it runs before the try, when no staging
         // file exists yet.
-        ReleaseFile entry = release.files.Single(file => file.path == "Dokumentacja/RalraNix.exe");
+        ReleaseFile entry = release.files.Single(file => file.path == UpdateEngine.LauncherPath);
         try
         {
             download(entry, stage);
@@ -222,9 +234,6 @@ internal static class LauncherUpdate
 
     private static void Notify(string polish, string english, MessageBoxIcon icon, string detail = "")
     {
-        // English is chosen only when the value is exactly "en". A missing key or value gives
-        // Polish.
-        bool english_ui = object.Equals(Registry.GetValue(@"HKEY_CURRENT_USER\Software\WellaTo\Launcher", "Language", "pl"), "en");
-        MessageBox.Show((english_ui ? english : polish) + detail, "WellaTo", MessageBoxButtons.OK, icon);
+        MessageBox.Show((English ? english : polish) + detail, "WellaTo", MessageBoxButtons.OK, icon);
     }
 }

@@ -58,13 +58,14 @@ class Installer : InstallerWindow {
   FormClosing += delegate(object _, FormClosingEventArgs e) { if (busy) e.Cancel = true; };
  }
  /// <summary>
- /// Throws unless the engine executable is inside Silnik. It then adds an allow rule for
+ /// Throws unless the engine executable is inside Silnik. On Windows it then adds an allow rule for
  /// ReadAndExecute plus Synchronize for each of two fixed SIDs to the folder's ACL, with container
  /// and object inheritance so that subfolders and files receive it too.
  /// </summary>
  internal static void RuntimePermissions(string root) {
   string runtime = Path.Combine(root, "Silnik");
   if (!File.Exists(Path.Combine(runtime, "msedgewebview2.exe"))) throw new Exception("Pakiet nie zawiera silnika gry.");
+  if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
   DirectoryInfo directory = new DirectoryInfo(runtime );
   DirectorySecurity security = directory.GetAccessControl();
   foreach (string sid in new[] { "S-1-15-2-1", "S-1-15-2-2" })
@@ -80,8 +81,8 @@ class Installer : InstallerWindow {
  /// holding only Zapisy\ passes, while one with a stray readme.txt throws.
  /// </summary>
  static string Target(string value){
-  string target=Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar);
-  if (target.Length<5 || target==Path.GetPathRoot(target).TrimEnd('\\') || target.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows),StringComparison.OrdinalIgnoreCase)) throw new Exception("Wybierz osobny folder dla gry.");
+  string target=Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar);string windows=Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+  if (target.Length<5 || target==Path.GetPathRoot(target).TrimEnd('\\') || target.StartsWith(windows+"\\",StringComparison.OrdinalIgnoreCase) || string.Equals(target,windows,StringComparison.OrdinalIgnoreCase)) throw new Exception("Wybierz osobny folder dla gry.");
   if (Directory.Exists(target) && !File.Exists(Path.Combine(target,"wellato-install.json"))) {
    bool unrelatedData = false;
    foreach (string entry in Directory.EnumerateFileSystemEntries(target))
