@@ -33,7 +33,7 @@ class Launcher : InstallerWindow {
   Application.Run(new Launcher(args.Length == 2 && args[0] == "--game-folder" ? args[1] : Path.GetDirectoryName(Application.ExecutablePath)));
  }
  Launcher(string folder):base("WellaTo — launcher"){
-  progress.LauncherStyle = true;
+  progress.LauncherStyle = true; progress.SetBounds(40,497,456,26);
   path.Width = 344; path.Text = folder;
   StyleAction(browse); browse.Text = "Wybierz…"; browse.SetBounds(396,282,100,34);
   browse.Click += (_,__) => {
