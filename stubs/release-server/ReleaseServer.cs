@@ -6,8 +6,8 @@
  * release from them and the notes (the ReleaseNews fields, launcherVersion and history), signs its
  * UTF-8 JSON with the stand-in's RSA key (release-key.xml, made once for it; the launcher ships its
  * public half) and answers {"payload", "signature"}. files/<sha256> beside it answers that file.
- * Its TLS certificate for localhost is made on the first start, and every start trusts it for
- * mono with cert-sync --user.
+ * Its TLS certificate for localhost (localhost.pem and localhost.key, made once for it) is trusted
+ * for mono with cert-sync --user at every start.
  */
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -19,17 +19,7 @@ string folder = Path.GetFullPath(args[0]), notes = args[1];
 int port = int.Parse(args[2]);
 var served = new Dictionary<string, string>();
 
-string pfx = Path.Combine(AppContext.BaseDirectory, "localhost.pfx"), pem = Path.ChangeExtension(pfx, "pem");
-if (!File.Exists(pfx)) {
-	using var key = RSA.Create(2048);
-	var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-	var names = new SubjectAlternativeNameBuilder();
-	names.AddDnsName("localhost");
-	request.CertificateExtensions.Add(names.Build());
-	using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
-	File.WriteAllBytes(pfx, made.Export(X509ContentType.Pfx));
-	File.WriteAllText(pem, made.ExportCertificatePem());
-}
+string pem = Path.Combine(AppContext.BaseDirectory, "localhost.pem");
 using (var sync = Process.Start("cert-sync", new[] { "--user", "--quiet", pem })) sync.WaitForExit();
 
 byte[] Feed() {
@@ -53,7 +43,7 @@ byte[] Feed() {
 }
 
 var builder = WebApplication.CreateSlimBuilder();
-builder.WebHost.ConfigureKestrel(server => server.ListenLocalhost(port, listen => listen.UseHttps(X509CertificateLoader.LoadPkcs12FromFile(pfx, null))));
+builder.WebHost.ConfigureKestrel(server => server.ListenLocalhost(port, listen => listen.UseHttps(X509Certificate2.CreateFromPemFile(pem, Path.ChangeExtension(pem, "key")))));
 var app = builder.Build();
 app.MapGet("/release.json", () => Results.Bytes(Feed(), "application/json"));
 app.MapGet("/files/{hash}", (string hash) => {
