@@ -47,7 +47,7 @@ class Launcher : InstallerWindow {
   path.TabIndex=0; browse.TabIndex=1; install.TabIndex=2; news.TabIndex=3;
   FormClosing += delegate(object _, FormClosingEventArgs e) { if (busy) e.Cancel = true; };
  }
- internal static string Setting(string name, string fallback){
+ static string Setting(string name, string fallback){
   return Convert.ToString(Registry.GetValue(LauncherUpdate.SettingsKey, name, null) ?? fallback);
  }
  async void Run(object sender, EventArgs args){

@@ -14,7 +14,7 @@ public class InstallerTests {
 	public void TestInstallPutsThePayloadIntoANewFolder() {
 		string folder = Path.Combine(Folders.New(), "WellaTo");
 		Assert.Equal(0, TestInstall(folder));
-		foreach (string file in new[] { "wellato-install.json", "WellaTo.exe", "Silnik/msedgewebview2.exe", "Dokumentacja/WellaToLauncher.exe" })
+		foreach (string file in Folders.Payload)
 			Assert.Equal(File.ReadAllBytes(Folders.Built("payload/" + file)), File.ReadAllBytes(Path.Combine(folder, file)));
 		Assert.True(Directory.Exists(Path.Combine(folder, "Zapisy")));
 		Assert.Equal("OK", File.ReadAllText(Path.Combine(folder, "instalacja-test.txt")));

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using WellaToUpdate;
 using Xunit;
 
@@ -50,23 +49,24 @@ public class UpdateTests {
 
 	[Fact]
 	public void LauncherUpdateJobInstallsANewFolderAndThenAChangedFile() {
-		string served = Folders.New(), folder = Path.Combine(Folders.New(), "WellaTo"), notes = Path.Combine(served, "..", "notes.json");
+		string served = Folders.New(), folder = Path.Combine(Folders.New(), "WellaTo"), notes = Path.Combine(Folders.New(), "notes.json");
 		foreach (string file in Directory.GetFiles(Folders.Built("payload"), "*", SearchOption.AllDirectories)) {
 			string copy = Path.Combine(served, file.Substring(Folders.Built("payload").Length + 1));
 			Directory.CreateDirectory(Path.GetDirectoryName(copy));
 			File.Copy(file, copy);
 		}
 		File.WriteAllText(notes, "{\"version\":\"1.0.0\",\"day\":\"2026-12-01\",\"title\":\"Wydanie\",\"notes\":[],\"history\":[]}");
-		int port;
 		TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0);
-		free.Start(); port = ((System.Net.IPEndPoint) free.LocalEndpoint).Port; free.Stop();
+		free.Start();
+		int port = ((System.Net.IPEndPoint) free.LocalEndpoint).Port;
+		free.Stop();
 		using (Process server = Process.Start(new ProcessStartInfo("dotnet", "\"" + Folders.Built("ReleaseServer/ReleaseServer.dll") + "\" \"" + served + "\" \"" + notes + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true }))
 			try {
 				// The stand-in says when it listens.
 				while (!server.StandardOutput.ReadLine().Contains("Now listening")) {}
 				string address = "https://localhost:" + port + "/release.json";
 				Install(address, folder);
-				foreach (string file in new[] { "wellato-install.json", "WellaTo.exe", "Silnik/msedgewebview2.exe", "Dokumentacja/WellaToLauncher.exe" })
+				foreach (string file in Folders.Payload)
 					Assert.Equal(File.ReadAllBytes(Path.Combine(served, file)), File.ReadAllBytes(Path.Combine(folder, file)));
 				Assert.True(Directory.Exists(Path.Combine(folder, "Zapisy")));
 				File.WriteAllText(Path.Combine(served, "Silnik", "msedgewebview2.exe"), "changed engine");
