@@ -56,10 +56,12 @@ static class GameLaunch {
   return installed;
  }
  internal static bool OpenLauncher(string root) {
-  root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+  root = Path.GetFullPath(root);
+  // A drive root keeps its separator, which the argument then doubles before the closing quote.
+  if (root != Path.GetPathRoot(root)) root = root.TrimEnd(Path.DirectorySeparatorChar);
   string launcher = InstallBundledLauncher(root);
   if (launcher == null) return false;
-  Process.Start(new ProcessStartInfo(launcher, "--game-folder \"" + root + "\"") {
+  Process.Start(new ProcessStartInfo(launcher, "--game-folder \"" + root + (root.EndsWith("\\") ? "\\" : "") + "\"") {
    WorkingDirectory = root, UseShellExecute = false,
   });
   return true;

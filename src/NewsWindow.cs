@@ -128,6 +128,6 @@ sealed class NewsWindow : Form {
 
 	protected override void Dispose(bool disposing) {
 		base.Dispose(disposing);
-		if (disposing) heading.Dispose();
+		if (disposing) { heading.Dispose(); Font.Dispose(); }
 	}
 }

@@ -46,5 +46,10 @@ public class InstallerTests {
 		File.Copy(launcher, bundled, true);
 		GameLaunch.InstallBundledLauncher(root);
 		Assert.Equal(new System.Version(1, 1, 0), GameLaunch.LauncherVersion(installed));
+		// A game at the drive root has its launcher looked for there, not in the current folder.
+		string current = System.Environment.CurrentDirectory;
+		System.Environment.CurrentDirectory = Folders.New();
+		File.WriteAllText(GameLaunch.LauncherFile, "");
+		try { Assert.False(GameLaunch.OpenLauncher(Path.GetPathRoot(root))); } finally { System.Environment.CurrentDirectory = current; }
 	}
 }
