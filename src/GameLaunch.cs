@@ -8,7 +8,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Security.Principal;
 
 static class GameLaunch {
  internal const string FromLauncher = "--from-launcher";

@@ -11,11 +11,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http.Headers;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 abstract class InstallerWindow : Form {

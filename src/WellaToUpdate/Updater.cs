@@ -3,11 +3,6 @@
  * pairs a payload with a signature, the installed product and version, and a path flagged by
  * whether it existed.
  */
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-
 namespace WellaToUpdate {
 	public sealed class ReleaseFile {
 		public string path { get; set; }
