@@ -152,8 +152,7 @@ internal static class LauncherUpdate
         using (process)
         {
             if (process.HasExited) return;
-            DateTime actual = process.StartTime;
-            if (actual.ToUniversalTime().Ticks == started && !process.WaitForExit(timeout))
+            if (process.StartTime.ToUniversalTime().Ticks == started && !process.WaitForExit(timeout))
                 throw new IOException("Nie udało się zamknąć poprzedniego procesu launchera.");
         }
     }

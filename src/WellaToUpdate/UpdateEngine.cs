@@ -203,9 +203,9 @@ namespace WellaToUpdate {
         // The mutex name comes from the lowercased root path. A zero timeout means the install
         // fails immediately if another holder owns it, while an abandoned mutex counts as
         // acquired.
-        bool stop=false;var runtimeKey=(root+Path.DirectorySeparatorChar).ToLowerInvariant().GetHashCode().ToString("x");using(var mutex=new Mutex(false,"Local\\WellaTo-"+runtimeKey)){
-          try{try{stop=mutex.WaitOne(0);}catch(AbandonedMutexException){stop=true;}
-          if(!stop)throw new IOException("Zamknij grę przed aktualizacją.");
+        bool owned=false;var runtimeKey=(root+Path.DirectorySeparatorChar).ToLowerInvariant().GetHashCode().ToString("x");using(var mutex=new Mutex(false,"Local\\WellaTo-"+runtimeKey)){
+          try{try{owned=mutex.WaitOne(0);}catch(AbandonedMutexException){owned=true;}
+          if(!owned)throw new IOException("Zamknij grę przed aktualizacją.");
           CheckGameClosed(root);
           // Records whether each destination existed, so Recover knows whether to restore a backup
           // or delete a newly added file.
@@ -222,7 +222,7 @@ namespace WellaToUpdate {
           if(configureRuntime!=null)configureRuntime(root);
           // The flushed marker is the commit point: from here on Recover keeps the new files.
           using(var done=File.Create(Path.Combine(transaction,"committed")))done.Flush(true);
-          }catch{if(stop)Recover(root,transaction);throw;}finally{if(stop)mutex.ReleaseMutex();}
+          }catch{if(owned)Recover(root,transaction);throw;}finally{if(owned)mutex.ReleaseMutex();}
         }
       }catch{Recover(root,transaction);throw;}
       // On success the committed marker exists, so this only deletes the transaction folder and
